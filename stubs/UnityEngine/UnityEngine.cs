@@ -117,7 +117,7 @@ namespace UnityEngine
 
             foreach (var co in routines.ToArray())
             {
-                if (co.done || !co.Ready) continue;
+                if (!co.Ready) continue;
                 co.Resume();
                 if (co.done) routines.Remove(co);
             }
