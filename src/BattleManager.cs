@@ -522,10 +522,10 @@ namespace MMO.Battle
             var p = GameManager.Instance != null ? GameManager.Instance.Player : null;
             if (p == null) return false;
 
-            var ci = p.GetBagItem(bagSlot);
-            if (ci == null || ci.count <= 0) return false;
+            var bagItem = p.GetBagItem(bagSlot);
+            if (bagItem == null || bagItem.count <= 0) return false;
 
-            var data = ItemData.FindById(ci.itemId);
+            var data = ItemData.FindById(bagItem.itemId);
             if (data == null) return false;
 
             // 非医药类：战斗里没意义，点了等于白选人 —— 直接挡掉
@@ -572,17 +572,17 @@ namespace MMO.Battle
             var p = GameManager.Instance != null ? GameManager.Instance.Player : null;
             if (p == null) yield break;
 
-            var ci = p.GetBagItem(bagSlot);
+            var bagItem = p.GetBagItem(bagSlot);
             // Two heroes may pick the same potion slot in one round. The faster one can use the
             // last bottle before the slower one acts, so this check is the only guard at
             // resolution.
-            if (ci == null || ci.count <= 0)
+            if (bagItem == null || bagItem.count <= 0)
             {
                 Log($"{unit.displayName} 想用的道具已经没有了。");
                 yield break;
             }
 
-            var data = ItemData.FindById(ci.itemId);
+            var data = ItemData.FindById(bagItem.itemId);
             if (data == null) yield break;
             if (target == null) yield break;
 
@@ -623,8 +623,8 @@ namespace MMO.Battle
 
             // One bottle is spent in every branch that gets this far: dead target, full bar, or no
             // linked player data.
-            ci.count--;
-            if (ci.count <= 0) p.ClearBagSlot(bagSlot);
+            bagItem.count--;
+            if (bagItem.count <= 0) p.ClearBagSlot(bagSlot);
 
             if (healed > 0) OnRecovered?.Invoke(target, healed, isMana);
 
